@@ -347,6 +347,7 @@ namespace Update
 			{
 				lSize =r.ContentLength;
 			}
+			r.Close();
 			System.Net.WebClient d = new System.Net.WebClient(); 
 			System.IO.Stream s = d.OpenRead(Url); 
 
