@@ -743,7 +743,7 @@ namespace Update
 					object[] param = new object[1];
 					if(_run.Parameter != "")
 					{
-						param[0] = _run.Parameter;
+						param[0] = _run.Parameter.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
 					}
 					else
 					{
