@@ -23,9 +23,10 @@ namespace Dalmemex.Tests
 
     public UpdateServerFixture()
     {
-      foreach (string file in Directory.GetFiles(Path.Combine(Root, "stubs", "UpdateServer", "data"), "*", SearchOption.AllDirectories))
+      string sample = Path.Combine(Root, "stubs", "UpdateServer", "data");
+      foreach (string file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
       {
-        string target = Path.Combine(Data, file.Substring(Path.Combine(Root, "stubs", "UpdateServer", "data").Length + 1));
+        string target = Path.Combine(Data, file.Substring(sample.Length + 1));
         Directory.CreateDirectory(Path.GetDirectoryName(target));
         File.Copy(file, target);
       }
