@@ -113,9 +113,11 @@ namespace Dalmemex.Tests
         plugin("key", new[] { fileThere, keyMissing }),
         plugin("there", new[] { fileThere, keyThere }) } });
 
+      // an older, longer download of the installer is overwritten
+      File.WriteAllBytes(Path.Combine(dir, "tool.exe"), new byte[100000]);
       new Update.UpdateClient(server.Url).Check(12, "", dir, false);
 
-      Assert.True(File.Exists(Path.Combine(dir, "tool.exe")));
+      Assert.Equal(File.ReadAllBytes(Path.Combine(server.Data, "tool.exe")), File.ReadAllBytes(Path.Combine(dir, "tool.exe")));
       Assert.Equal(new[] { "file.installed", "file.ran", "key.installed", "key.ran", "tool.exe" },
         Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal));
     }
@@ -139,6 +141,9 @@ namespace Dalmemex.Tests
         Assert.Equal("small", new StreamReader(zip.Entries.Single(e => e.Name == "small.txt").Open()).ReadToEnd());
       }
 
+      // the first try of a chunk fails after the server took it: the retry sends it under the same index
+      bool failed = false;
+      client.OnUploadFile += p => { if (!failed) { failed = true; throw new IOException("no answer"); } };
       Assert.True(client.UploadFile("21", "Cust1", new[] { Path.Combine(dir, "small.txt"), Path.Combine(dir, "big.bin") }, true));
       using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(server.Data, "Cust1_21.zip")))
       {

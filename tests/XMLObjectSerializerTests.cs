@@ -62,6 +62,8 @@ namespace Dalmemex.Tests
       // a Hashtable can't be written as XML
       Assert.ThrowsAny<Exception>(() => XMLObjectSerializer.SerializeToFile(new System.Collections.Hashtable(), file));
       Assert.False(File.Exists(file));
+      // the real error, when the file can't be opened
+      Assert.Throws<DirectoryNotFoundException>(() => XMLObjectSerializer.SerializeToFile(Sample(), Path.Combine(file, "x.xml")));
     }
 
     [Fact]
@@ -118,10 +120,14 @@ namespace Dalmemex.Tests
       name.Text = "Huber";
       active.Checked = false;
       note.Text = "m";
+      amount.Text = "99";
       Assert.True(XMLObjectSerializer.UpdateDataToObject(form.Controls, customer));
       Assert.Equal("Huber", customer.Name);
       Assert.False(customer.Active);
       Assert.Equal("m", customer.Note);
+      Assert.Equal(99, customer.Amount);
+      note.Text = "o";
+      Assert.True(XMLObjectSerializer.UpdateDataToObject(form.Controls, customer));
     }
 
     [Fact]
@@ -163,8 +169,10 @@ namespace Dalmemex.Tests
       DataTable table = XMLObjectSerializer.GetTableFromType(typeof(Article));
       Assert.Equal(2, table.Columns.Count);
       DataRow row = table.NewRow();
-      Assert.True(XMLObjectSerializer.SetObjectToDataRow(new Article { Number = 7, Text = "Bolt", Cache = "x" }, row));
+      Article article = new Article { Number = 7, Text = "Bolt", Cache = "x" };
+      Assert.True(XMLObjectSerializer.SetObjectToDataRow(article, row));
       Assert.Equal(7, row["ART_Number"]);
+      Assert.False(XMLObjectSerializer.SetObjectToDataRow(article, row));
 
       Article back = new Article();
       XMLObjectSerializer.SetDataRowToObject(row, back);

@@ -61,7 +61,7 @@ namespace Update
 		public UpdateClient()
 		{
 			// default _UpdateUrl
-			this._UpdateUrl = "http://soap.updateserver.example/updateservice";
+			this._UpdateUrl = "https://soap.updateserver.example/updateservice";
 			_bNoGui = false;
 			InitClass();
 			// use default timeout		
@@ -71,7 +71,7 @@ namespace Update
 		public UpdateClient(bool NoGui)
 		{
 			// default _UpdateUrl
-			this._UpdateUrl = "http://soap.updateserver.example/updateservice";
+			this._UpdateUrl = "https://soap.updateserver.example/updateservice";
 			_bNoGui = NoGui;
 			// default _DontShowDebugLogging in Gui mode is false
 			this._DontShowDebugLogging = NoGui;
@@ -351,7 +351,7 @@ namespace Update
 			System.Net.WebClient d = new System.Net.WebClient(); 
 			System.IO.Stream s = d.OpenRead(Url); 
 
-			System.IO.FileStream f = System.IO.File.OpenWrite(dest);
+			System.IO.FileStream f = System.IO.File.Create(dest);
 			int iBytesCurrent = 0;
 			byte[] b;
 			b= new byte[2040];
@@ -611,7 +611,7 @@ namespace Update
 						}
 						catch
 						{
-							if(System.Windows.Forms.MessageBox.Show(
+							if(this._bNoGui || System.Windows.Forms.MessageBox.Show(
 								"Die Datei " + FileName + " kann nicht aktualisiert werden.\r\n" 
 								+ "Bitte beenden Sie die Anwendung.", "", 
 								System.Windows.Forms.MessageBoxButtons.RetryCancel, 
@@ -623,12 +623,18 @@ namespace Update
 					}
 				}
 				System.IO.FileStream f = System.IO.File.OpenWrite(FileName);
-				while((len = g.Read(b, 0, 4024)) != 0)
+				try
 				{
-					f.Write(b, 0, len);
+					while((len = g.Read(b, 0, 4024)) != 0)
+					{
+						f.Write(b, 0, len);
+					}
 				}
-				f.Close();
-				g.Close();
+				finally
+				{
+					f.Close();
+					g.Close();
+				}
 				System.IO.File.SetLastWriteTime(FileName, LastWriteTime);
 				this._UpdateFiles++;
 				return 1;
@@ -875,7 +881,7 @@ namespace Update
 						{
 							try
 							{
-								soapServ.UploadData(ipos++, bDataTrans);
+								soapServ.UploadData(ipos, bDataTrans);
 								if(this.OnUploadFile != null)
 								{
 									double fEndPos = objBReader.BaseStream.Position*100;
@@ -883,6 +889,7 @@ namespace Update
 									this.OnUploadFile(fEndPos);
 								}
 								z = -1;
+								ipos++;
 							}
 							catch(System.Exception ex)
 							{

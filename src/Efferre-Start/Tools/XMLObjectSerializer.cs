@@ -89,6 +89,8 @@ namespace Dalmemex.Tools
       }
       catch (Exception exc)
       {
+        if (sw == null)
+          throw exc;
         sw.Close();
         sw.Dispose();
         sw = null;
@@ -232,7 +234,7 @@ namespace Dalmemex.Tools
       {
         if (cc[i].Tag != null && cc[i].Tag.GetType() == typeof(string) && db.GetString(cc[i].Tag).Trim().Length > 0)
         {
-          fieldName = cc[i].Tag.ToString().Trim();
+          fieldName = cc[i].Tag.ToString().Trim().Split(',')[0].Trim();
           fi = o.GetType().GetField(fieldName);
           if (fi == null)
           {
@@ -250,7 +252,11 @@ namespace Dalmemex.Tools
             }
           }
           else
-            fi.SetValue(o, ConvertTo(fi.FieldType, GetValueFromControl(cc[i])));
+          {
+            oWrite = ConvertTo(fi.FieldType, GetValueFromControl(cc[i]));
+            doUpdate |= CompareObjects(fi.GetValue(o), oWrite);
+            fi.SetValue(o, oWrite);
+          }
         }
         else if (cc[i].Controls.Count > 0)
         {
@@ -513,7 +519,7 @@ namespace Dalmemex.Tools
         if (dr.Table.Columns.Contains(f.DBField))
         {
           object value = destType.InvokeMember(f.Name, System.Reflection.BindingFlags.GetProperty, null, dest, null);
-          if (dr[f.DBField] != value)
+          if (!object.Equals(dr[f.DBField], value))
           {
             dr[f.DBField] = value;
             update = true;
