@@ -4,7 +4,7 @@ namespace Update
 {
 	public class UpdateClient
 	{
-		const int WS_SHOWNORMAL = 1;
+		const int SW_SHOWNORMAL = 1;
 
 		public delegate void EventUploadFile(double dPercent);
 		public delegate void EventUpdate(string Message);
@@ -133,7 +133,7 @@ namespace Update
 		/// <param name="instance"></param>
 		public static void HandleRunningInstance(System.Diagnostics.Process instance)
 		{
-			ShowWindowAsync(instance.MainWindowHandle, WS_SHOWNORMAL);
+			ShowWindowAsync(instance.MainWindowHandle, SW_SHOWNORMAL);
 			SetForegroundWindow(instance.MainWindowHandle);
 		}
 		/// <summary>
@@ -653,10 +653,9 @@ namespace Update
 		private string GetFileHash(string FileName)
 		{
 			System.IO.FileStream r = System.IO.File.OpenRead(FileName);
-			System.Security.Cryptography.MD5CryptoServiceProvider mQ5;
-			mQ5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
-			byte[] bData = null;
-			bData = mQ5.ComputeHash(r);
+			System.Security.Cryptography.MD5CryptoServiceProvider md5;
+			md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+			byte[] bData = md5.ComputeHash(r);
 			r.Close();
 			return  System.BitConverter.ToString(bData).Replace("-", "");
 		}
