@@ -13,15 +13,12 @@ namespace Dalmemex.Tools
 
     public static byte[] CompressBytes(byte[] bdata)
     {
-      int li = bdata.Length;
       System.IO.MemoryStream msOutput = new System.IO.MemoryStream();
       System.IO.Compression.GZipStream serializerOutput = new System.IO.Compression.GZipStream(msOutput, System.IO.Compression.CompressionMode.Compress, true);
 
       serializerOutput.Write(bdata, 0, bdata.Length);
       serializerOutput.Close();
       bdata = msOutput.ToArray();
-      double lo = bdata.Length;
-      lo = ((li - lo) / (double)li) * 100.0;
 
       serializerOutput.Close();
       msOutput.Close();
@@ -650,7 +647,6 @@ namespace Dalmemex.Tools
         else
           if (p.GetType() == typeof(Int32))
           {
-            int tmp = db.GetInt(p);
             if (txt.Items.Count > 0)
               txt.SelectedValue = db.GetInt(p);
           }
