@@ -90,7 +90,7 @@ namespace Dalmemex.Tests
     {
       Customer back = (Customer)XMLObjectSerializer.BinDeSerialize(XMLObjectSerializer.BinSerialize(Sample()));
       Assert.Equal("Meier", back.Name);
-      back = (Customer)XMLObjectSerializer.BinDeszialzeCompress(XMLObjectSerializer.BinSerializeCompress(Sample()));
+      back = (Customer)XMLObjectSerializer.BinDeSerializeCompress(XMLObjectSerializer.BinSerializeCompress(Sample()));
       Assert.Equal(1234.5, back.Amount);
     }
 

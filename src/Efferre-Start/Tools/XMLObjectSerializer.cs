@@ -129,7 +129,7 @@ namespace Dalmemex.Tools
       return bf.Deserialize(ms);
     }
 
-    public static object BinDeszialzeCompress(string s)
+    public static object BinDeSerializeCompress(string s)
     {
       System.Byte[] bdata = System.Convert.FromBase64String(s);
       bdata = XMLObjectSerializer.DeCompressBytes(bdata);
@@ -574,12 +574,12 @@ namespace Dalmemex.Tools
     /// <summary>
     /// Vergleicht 2 Objekte
     /// </summary>
-    public static bool CompareObjects(object ocx, object newval)
+    public static bool CompareObjects(object orgvalue, object newval)
     {
       bool ret = false;
-      if (ocx != null && newval != null)
-        ret = !(ocx.ToString().CompareTo(newval.ToString()) == 0);
-      else if (ocx != null || newval != null)
+      if (orgvalue != null && newval != null)
+        ret = !(orgvalue.ToString().CompareTo(newval.ToString()) == 0);
+      else if (orgvalue != null || newval != null)
         ret = true;
 
       return ret;
@@ -828,7 +828,7 @@ namespace Dalmemex.Tools
         : this()
       {
         Name = desttyp.FullName;
-        string blindfieldname;
+        string dbfieldname;
 
         Dalmemex.Attributes.FieldPrefix fp = Attribute.GetCustomAttribute(desttyp, typeof(Dalmemex.Attributes.FieldPrefix)) as Dalmemex.Attributes.FieldPrefix;
         if (fp != null)
@@ -846,12 +846,12 @@ namespace Dalmemex.Tools
           {
             if (ft.Ignore)
               continue;
-            blindfieldname = ft.Fieldname;
+            dbfieldname = ft.Fieldname;
           }
           else
-            blindfieldname = this.DBPrefix + pi[fi].Name;
+            dbfieldname = this.DBPrefix + pi[fi].Name;
 
-          this.Fields.Add(new ObjectData(pi[fi].Name, blindfieldname, pi[fi].PropertyType));
+          this.Fields.Add(new ObjectData(pi[fi].Name, dbfieldname, pi[fi].PropertyType));
         }
       }
 
